@@ -54,7 +54,7 @@ public partial class MainView : UserControl
             Height = 720,
             IsHitTestVisible = false,
             ZIndex = -1,
-            [!Image.SourceProperty] = new Binding("Theme.BackgroundImage"),
+            [!Image.SourceProperty] = new Binding("SelectedTab.Background"),
         }));
 
         mainPanel.Children.Add(CreateUpdateBanner());
@@ -108,17 +108,14 @@ public partial class MainView : UserControl
             },
         });
 
-        // The template is a bare, childless Border named "Normal_Border", and the state styles
-        // below reach it by that name. If the name changes, hover and press colours stop applying.
-        // Because the Border has no presenter, the button's own Content is not drawn by this
-        // template.
+        // The template is RoundedContentTemplate: a rounded Border named "Normal_Border" around
+        // the button's Content, and the state styles below reach it by that name. If the name
+        // changes, hover and press colours stop applying.
         Styles.Add(new Style(x => x.OfType<Button>().Class("normal-buttons"))
         {
             Setters =
             {
-                new Setter(TemplatedControl.TemplateProperty,
-                    new FuncControlTemplate<Button>((button, templateScope) =>
-                        new Border { Name = "Normal_Border" }.RegisterInNameScope(templateScope))),
+                new Setter(TemplatedControl.TemplateProperty, RoundedContentTemplate),
                 new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0xFF81878C)),
                 new Setter(TemplatedControl.ForegroundProperty, new ImmutableSolidColorBrush(0xFFFFFFFF)),
                 new Setter(TemplatedControl.BorderBrushProperty, new ImmutableSolidColorBrush(0xFF000000)),
@@ -128,8 +125,8 @@ public partial class MainView : UserControl
             },
         });
 
-        // Aims at the template part by name rather than at the Button itself. Setting Background
-        // on the Button would be overridden by the template, which does not bind to it.
+        // Aims at the template part by name rather than at the Button itself, so the state colour
+        // outranks the border's template binding to the Button's Background.
         Styles.Add(new Style(x => x.OfType<Button>().Class("normal-buttons").Class(":pointerover").Template().Name("Normal_Border"))
         {
             Setters = { new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0xFF4F5359)) },
@@ -173,18 +170,14 @@ public partial class MainView : UserControl
             Setters = { new Setter(TextBlock.TextDecorationsProperty, TextDecorations.Underline) },
         });
 
-        // The tab template shows only the tab's Content; the header is still drawn by the
-        // TabControl's strip. A transparent background and a zero border keep the game background
-        // image visible behind it.
+        // The tab template is TabItemTemplate: it draws only the tab's Header, with the selection
+        // strip, while the TabControl presents the tab's Content. A transparent background and a
+        // zero border keep the game background image visible behind it.
         Styles.Add(new Style(x => x.OfType<TabItem>().Class("custom-tab"))
         {
             Setters =
             {
-                new Setter(TemplatedControl.TemplateProperty,
-                    new FuncControlTemplate<TabItem>((tab, templateScope) => new ContentPresenter
-                    {
-                        [!ContentPresenter.ContentProperty] = new TemplateBinding(ContentControl.ContentProperty),
-                    })),
+                new Setter(TemplatedControl.TemplateProperty, TabItemTemplate),
                 new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFF)),
                 new Setter(TemplatedControl.BorderBrushProperty, new ImmutableSolidColorBrush(0x00FFFFFF)),
                 new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(0)),
@@ -193,8 +186,8 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// The banner shows only while ShowLauncherUpdateBanner is true. Clicking it runs the in-app
-    /// update command, and its tooltip carries the current update message.
+    /// The banner shows only while IsLauncherUpdateAvailable is true. Clicking it runs the launcher
+    /// update command, and its tooltip carries the launcher update tooltip.
     /// </summary>
     private static Button CreateUpdateBanner()
     {
@@ -205,9 +198,9 @@ public partial class MainView : UserControl
             Margin = new Thickness(0, 0, 64, 0),
             ZIndex = 998,
             Padding = new Thickness(10, 4, 10, 4),
-            [!Visual.IsVisibleProperty] = new Binding("ShowLauncherUpdateBanner"),
-            [!Button.CommandProperty] = new Binding("StartInAppLauncherUpdateCommand"),
-            [!ToolTip.TipProperty] = new Binding("CurrentUpdateMessage"),
+            [!Visual.IsVisibleProperty] = new Binding("IsLauncherUpdateAvailable"),
+            [!Button.CommandProperty] = new Binding("ApplyLauncherUpdateCommand"),
+            [!ToolTip.TipProperty] = new Binding("LauncherUpdateTooltip"),
             Content = new TextBlock
             {
                 Text = "⬆ Launcher update available — click here to restart and update",
@@ -321,8 +314,8 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// Tab order is fixed here: Mabon, then DespotheGrove, then Dev, then Realmcrafter. Each tab
-    /// binds to the view-model property named by its source string.
+    /// Tab order is fixed here: MG, then DG, then DV, then RC. Each tab binds to the view-model
+    /// property named by its source string.
     /// </summary>
     private TabControl CreateGameTabs(NameScope scope, IValueConverter? inverseBool)
     {
@@ -333,29 +326,29 @@ public partial class MainView : UserControl
         });
 
         var mabonTab = CreateGameTab(scope, "tabMG", "imgMGTab", "Mabon-short-beard.png", 64,
-            "pnlMGInstallPlay", "Mabon", inverseBool, true, MgCrashLogs_Clicked);
+            "pnlMGInstallPlay", "MG", inverseBool, true, MgCrashLogs_Clicked);
         mabonTab.PointerPressed += TabMG_Clicked;
         tabs.Items.Add(mabonTab);
 
         var groveTab = CreateGameTab(scope, "tabDG", "imgDGTab", "DespotheGrove.png", 58,
-            "pnlDGInstallPlay", "DespotheGrove", inverseBool, false, null);
+            "pnlDGInstallPlay", "DG", inverseBool, false, null);
         groveTab.PointerPressed += TabDG_Clicked;
         tabs.Items.Add(groveTab);
 
         var devTab = CreateGameTab(scope, "tabDev", "imgDevTab", "realm_icon.png", 64,
-            "pnlDVInstallPlay", "Dev", inverseBool, false, null);
+            "pnlDVInstallPlay", "DV", inverseBool, false, null);
         // The Dev tab is both hidden and disabled by the same flag, so a hidden tab cannot be
         // selected through the keyboard.
-        devTab[!InputElement.IsEnabledProperty] = new Binding("IsDevVisible");
-        devTab[!Visual.IsVisibleProperty] = new Binding("IsDevVisible");
+        devTab[!InputElement.IsEnabledProperty] = new Binding("InDevMode");
+        devTab[!Visual.IsVisibleProperty] = new Binding("InDevMode");
         devTab.PointerPressed += TabDev_Clicked;
         tabs.Items.Add(devTab);
 
         var realmTab = CreateGameTab(scope, "tabRc", "imgRcTab", "open-box-TROsmall.png", 64,
-            "pnlRCInstallPlay", "Realmcrafter", inverseBool, false, RcCrashLogs_Clicked);
+            "pnlRCInstallPlay", "RC", inverseBool, false, RcCrashLogs_Clicked);
         // Realmcrafter visibility comes from its own view model, not from a top-level flag.
-        realmTab[!Visual.IsVisibleProperty] = new Binding("Realmcrafter.IsVisible");
-        realmTab[!InputElement.IsEnabledProperty] = new Binding("Realmcrafter.IsVisible");
+        realmTab[!Visual.IsVisibleProperty] = new Binding("RC.IsTabVisible");
+        realmTab[!InputElement.IsEnabledProperty] = new Binding("RC.IsTabVisible");
         realmTab.PointerPressed += TabRc_Clicked;
         tabs.Items.Add(realmTab);
 
@@ -364,9 +357,9 @@ public partial class MainView : UserControl
 
     /// <summary>
     /// source is the path prefix of the game's view model. Every binding inside is built as source
-    /// + ".Member", so that view model must expose IsBuildAvailable, ButtonText,
-    /// InstallPlayCommand, IsWorking, Progress and StatusText, plus IsCrashLogsVisible when
-    /// crashLogsClicked is passed in.
+    /// + ".Member", so that view model must expose HasUpdate, ButtonMessage, UpdateCommand,
+    /// IsUpdating, DownloadProgress and StatusMessage, plus HasCrashLogs when crashLogsClicked is
+    /// passed in.
     /// </summary>
     private static TabItem CreateGameTab(NameScope scope, string tabName, string iconName, string iconFile, double iconWidth,
         string panelName, string source, IValueConverter? inverseBool, bool wrapPlayButton,
@@ -398,7 +391,7 @@ public partial class MainView : UserControl
             Background = new ImmutableSolidColorBrush(0xFFFF0000),
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Top,
-            [!Visual.IsVisibleProperty] = new Binding(source + ".IsBuildAvailable"),
+            [!Visual.IsVisibleProperty] = new Binding(source + ".HasUpdate"),
             Child = new TextBlock
             {
                 Text = "!",
@@ -431,7 +424,7 @@ public partial class MainView : UserControl
             Width = 256,
             TextAlignment = TextAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Center,
-            [!Visual.IsVisibleProperty] = new Binding(source + ".IsBuildAvailable"),
+            [!Visual.IsVisibleProperty] = new Binding(source + ".HasUpdate"),
         });
 
         var playButton = new Button
@@ -443,9 +436,9 @@ public partial class MainView : UserControl
             FontWeight = FontWeight.Black,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
-            [!ContentControl.ContentProperty] = new Binding(source + ".ButtonText"),
-            [!Button.CommandProperty] = new Binding(source + ".InstallPlayCommand"),
-            [!InputElement.IsEnabledProperty] = new Binding(source + ".IsWorking") { Converter = inverseBool },
+            [!ContentControl.ContentProperty] = new Binding(source + ".ButtonMessage"),
+            [!Button.CommandProperty] = new Binding(source + ".UpdateCommand"),
+            [!InputElement.IsEnabledProperty] = new Binding(source + ".IsUpdating") { Converter = inverseBool },
         };
 
         // Only Mabon puts its button inside a horizontal row; for the other games the button sits
@@ -474,8 +467,8 @@ public partial class MainView : UserControl
             Background = new ImmutableSolidColorBrush(0xFFD3D3D3),
             Width = 256,
             HorizontalAlignment = HorizontalAlignment.Center,
-            [!RangeBase.ValueProperty] = new Binding(source + ".Progress"),
-            [!Visual.IsVisibleProperty] = new Binding(source + ".IsWorking"),
+            [!RangeBase.ValueProperty] = new Binding(source + ".DownloadProgress"),
+            [!Visual.IsVisibleProperty] = new Binding(source + ".IsUpdating"),
         });
 
         // A width of 800 with a 100 margin above and below makes the status text spill outside the
@@ -488,8 +481,8 @@ public partial class MainView : UserControl
             FontWeight = FontWeight.Bold,
             HorizontalAlignment = HorizontalAlignment.Left,
             Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
-            [!TextBlock.TextProperty] = new Binding(source + ".StatusText"),
-            [!Visual.IsVisibleProperty] = new Binding(source + ".IsWorking"),
+            [!TextBlock.TextProperty] = new Binding(source + ".StatusMessage"),
+            [!Visual.IsVisibleProperty] = new Binding(source + ".IsUpdating"),
         });
 
         // A crash logs button is created only for games given a handler, which are Mabon and
@@ -514,7 +507,7 @@ public partial class MainView : UserControl
             Margin = new Thickness(0, 8, 0, 0),
             Padding = new Thickness(8, 4, 8, 4),
             FontSize = 12,
-            [!Visual.IsVisibleProperty] = new Binding(source + ".IsCrashLogsVisible"),
+            [!Visual.IsVisibleProperty] = new Binding(source + ".HasCrashLogs"),
         };
         button.Click += clicked;
 
@@ -608,9 +601,9 @@ public partial class MainView : UserControl
         var settingsButton = WithName(scope, "btnSettings", new Button { Width = 35, Height = 35 });
         settingsButton.Click += SettingsClicked;
         AddLinkButtonStyles(settingsButton, true);
-        settingsButton.Content = new FluentAvalonia.UI.Controls.SymbolIcon
+        settingsButton.Content = new FluentAvalonia.UI.Controls.FASymbolIcon
         {
-            Symbol = FluentAvalonia.UI.Controls.Symbol.Settings,
+            Symbol = FluentAvalonia.UI.Controls.FASymbol.Settings,
             FontSize = 32,
             Foreground = new ImmutableSolidColorBrush(0xFF000000),
             Width = 35,
@@ -686,7 +679,7 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// The overlay covers the whole view while IsUpdatingLauncher is true, and its background
+    /// The overlay covers the whole view while IsApplyingUpdate is true, and its background
     /// catches pointer input over everything beneath it. The caption buttons share ZIndex 999 but
     /// are added earlier, so the overlay is drawn on top of them.
     /// </summary>
@@ -696,7 +689,7 @@ public partial class MainView : UserControl
         {
             Background = new ImmutableSolidColorBrush(0xCC000000),
             ZIndex = 999,
-            [!Visual.IsVisibleProperty] = new Binding("IsUpdatingLauncher"),
+            [!Visual.IsVisibleProperty] = new Binding("IsApplyingUpdate"),
         };
 
         var messages = new StackPanel
