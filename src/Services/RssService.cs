@@ -1,3 +1,4 @@
+using syrifen.Models;
 using syrifen.ViewModels;
 using System.Collections.ObjectModel;
 using System.Net.Http;
@@ -15,7 +16,7 @@ public class RssService
 
         // Network and XML errors propagate to the caller. A feed with no items yields an empty
         // collection.
-        var content = await client.GetStringAsync(url);
+        var content = await client.GetStringAsync(AppSettings.ResolveUrl(url));
         var xdoc    = XDocument.Parse(content);
 
         // Matched by local name, so namespaced item elements are found at any depth.

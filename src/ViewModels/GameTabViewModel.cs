@@ -20,7 +20,7 @@ public class GameTabViewModel : ViewModelBase
     private bool _isTabVisible = true;
 
     public double DownloadProgress { get => _downloadProgress; set => SetProperty(ref _downloadProgress, value); }
-    public string DownloadDirectory { get => _gameDir; set => SetProperty(ref _gameDir, value); }
+    public string DownloadDirectory { get => _gameDir; set { if (SetProperty(ref _gameDir, value)) _updater.GameDir = value; } }
     public string StatusMessage { get => _statusMessage; set => SetProperty(ref _statusMessage, value); }
     public string ButtonMessage { get => _buttonMessage; set => SetProperty(ref _buttonMessage, value); }
     public bool IsTabVisible { get => _isTabVisible; set => SetProperty(ref _isTabVisible, value); }
@@ -101,7 +101,7 @@ public class GameTabViewModel : ViewModelBase
         {
             // UseShellExecute must be true for the "runas" verb to request elevation. A declined
             // prompt or a missing exe ends up in StatusMessage.
-            string sciwPath = _gameDir + "\\Sciw.exe";
+            string sciwPath = Path.Combine(_gameDir, "Sciw.exe");
             System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo
             {
                 FileName = sciwPath,

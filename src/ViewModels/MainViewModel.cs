@@ -88,17 +88,26 @@ public class MainViewModel : ViewModelBase
             ? Environment.CurrentDirectory
             : Settings.DownloadDirectory ?? Environment.CurrentDirectory) ?? "";
 
-        MG = new GameTabViewModel("tro-mg-bucket", gameDir + @"\MG",
+        MG = new GameTabViewModel("tro-mg-bucket", Path.Combine(gameDir, "MG"),
             "http://tro-lr-bucket.s3-website-us-east-1.amazonaws.com/mg/background.png");
-        DG = new GameTabViewModel("tro-dg-bucket", gameDir + @"\DG",
+        DG = new GameTabViewModel("tro-dg-bucket", Path.Combine(gameDir, "DG"),
             "http://tro-lr-bucket.s3-website-us-east-1.amazonaws.com/dg/background.png");
         DG.ResourceConfigPath = "resource.win";
-        DV = new GameTabViewModel("tro-dv-bucket", gameDir + @"\DV",
+        DV = new GameTabViewModel("tro-dv-bucket", Path.Combine(gameDir, "DV"),
             "http://tro-lr-bucket.s3-website-us-east-1.amazonaws.com/dv/background.png");
-        RC = new GameTabViewModel("tro-rc-bucket", gameDir + @"\RC",
+        RC = new GameTabViewModel("tro-rc-bucket", Path.Combine(gameDir, "RC"),
             "http://tro-lr-bucket.s3-website-us-east-1.amazonaws.com/rc/background.png");
         // Hidden until LoadTabVisibility returns the remote flag.
         RC.IsTabVisible = false;
+
+        // The saved volumes and speeds reach each updater at start, with the settings window's
+        // defaults where unset.
+        foreach (var (tab, vol, speed) in new[] { (MG, Settings.MgStartVol, Settings.MgStartSpeed), (DG, Settings.DgStartVol, Settings.DgStartSpeed),
+                     (DV, Settings.DvStartVol, Settings.DvStartSpeed), (RC, Settings.RcStartVol, Settings.RcStartSpeed) })
+        {
+            tab.StartVol = vol ?? 127;
+            tab.StartSpeed = speed ?? 0;
+        }
 
         foreach (var tab in new[] { MG, DG, DV, RC })
         {
