@@ -195,12 +195,12 @@ namespace syrifen.Views
         {
             // Does nothing when the view is not hosted directly in a Window, for example on
             // platforms without desktop windows.
-            if (VisualRoot is Window w) w.Close();
+            if (TopLevel.GetTopLevel(this) is Window w) w.Close();
         }
 
         private void MinimizeClicked(object sender, RoutedEventArgs e)
         {
-            if (VisualRoot is Window w) w.WindowState = WindowState.Minimized;
+            if (TopLevel.GetTopLevel(this) is Window w) w.WindowState = WindowState.Minimized;
         }
 
         private void WebsiteClicked(object sender, RoutedEventArgs e)

@@ -114,7 +114,7 @@ namespace syrifen.Views
 
 		private void CloseSettingsWindow(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
 		{
-			if (this.VisualRoot is Avalonia.Controls.Window window)
+			if (TopLevel.GetTopLevel(this) is Avalonia.Controls.Window window)
 				window.Close();
 		}
 
