@@ -327,12 +327,13 @@ public partial class MainView : UserControl
 
         var mabonTab = CreateGameTab(scope, "tabMG", "imgMGTab", "Mabon-short-beard.png", 64,
             "pnlMGInstallPlay", "MG", inverseBool, true, MgCrashLogs_Clicked);
-        mabonTab.PointerPressed += TabMG_Clicked;
+        // The TabItem marks its own press handled, so the click handlers also take handled events.
+        mabonTab.AddHandler(InputElement.PointerPressedEvent, TabMG_Clicked, handledEventsToo: true);
         tabs.Items.Add(mabonTab);
 
         var groveTab = CreateGameTab(scope, "tabDG", "imgDGTab", "DespotheGrove.png", 58,
             "pnlDGInstallPlay", "DG", inverseBool, false, null);
-        groveTab.PointerPressed += TabDG_Clicked;
+        groveTab.AddHandler(InputElement.PointerPressedEvent, TabDG_Clicked, handledEventsToo: true);
         tabs.Items.Add(groveTab);
 
         var devTab = CreateGameTab(scope, "tabDev", "imgDevTab", "realm_icon.png", 64,
@@ -341,7 +342,7 @@ public partial class MainView : UserControl
         // selected through the keyboard.
         devTab[!InputElement.IsEnabledProperty] = new Binding("InDevMode");
         devTab[!Visual.IsVisibleProperty] = new Binding("InDevMode");
-        devTab.PointerPressed += TabDev_Clicked;
+        devTab.AddHandler(InputElement.PointerPressedEvent, TabDev_Clicked, handledEventsToo: true);
         tabs.Items.Add(devTab);
 
         var realmTab = CreateGameTab(scope, "tabRc", "imgRcTab", "open-box-TROsmall.png", 64,
@@ -349,7 +350,7 @@ public partial class MainView : UserControl
         // Realmcrafter visibility comes from its own view model, not from a top-level flag.
         realmTab[!Visual.IsVisibleProperty] = new Binding("RC.IsTabVisible");
         realmTab[!InputElement.IsEnabledProperty] = new Binding("RC.IsTabVisible");
-        realmTab.PointerPressed += TabRc_Clicked;
+        realmTab.AddHandler(InputElement.PointerPressedEvent, TabRc_Clicked, handledEventsToo: true);
         tabs.Items.Add(realmTab);
 
         return tabs;
