@@ -67,15 +67,17 @@ public class S3DownloaderService
     private async Task<List<S3Object>> PendingObjectsAsync() => (await ListObjectsAsync()).Where(o => !IsCurrent(o)).ToList();
 
     /// <summary>
-    /// True when any listed object is missing locally or not current. Network errors propagate.
+    /// True when any listed object is missing locally or not current. Runs off the UI thread;
+    /// network errors propagate.
     /// </summary>
-    public async Task<bool> HasPendingUpdateAsync() => (await PendingObjectsAsync()).Count > 0;
+    public Task<bool> HasPendingUpdateAsync() => Task.Run(async () => (await PendingObjectsAsync()).Count > 0);
 
     /// <summary>
     /// Downloads only the missing or changed objects, then writes StartVol and StartSpeed into the
-    /// resource config. Failures are reported and logged, never thrown.
+    /// resource config. Runs off the UI thread, so the callbacks come from background work.
+    /// Failures are reported and logged, never thrown.
     /// </summary>
-    public async Task UpdateAsync()
+    public Task UpdateAsync() => Task.Run(async () =>
     {
         try
         {
@@ -115,7 +117,7 @@ public class S3DownloaderService
         {
             OnButtonMessageChanged?.Invoke("Play");
         }
-    }
+    });
 
     /// <summary>
     /// Replaces or appends the StartVol= and StartSpeed= lines, keeping every other line.

@@ -168,6 +168,8 @@ public class GameTabViewModel : ViewModelBase
             Avalonia.Threading.Dispatcher.UIThread.Post(() => DownloadProgress = p);
 
         await _updater.UpdateAsync();
+        // Lets the updater's posted reports run first, so the game start's status follows them.
+        await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { });
 
         IsUpdating  = false;
         IsInstalled = true;
