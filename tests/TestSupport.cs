@@ -43,7 +43,6 @@ public static class TestSupport
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         })!;
-        server.ErrorDataReceived += (_, _) => { };
         server.BeginErrorReadLine();
         AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
         return server.StandardOutput.ReadLine()!;
