@@ -34,6 +34,11 @@ def list_bucket(folder):
             + "".join(entries) + "</ListBucketResult>").encode()
 
 
+class Server(ThreadingHTTPServer):
+    # socketserver's listen queue of 5 drops connections when the launcher sends a dozen requests at once.
+    request_queue_size = 128
+
+
 class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
         url = urlsplit(self.path)
@@ -59,6 +64,6 @@ class Handler(BaseHTTPRequestHandler):
 
 
 if __name__ == "__main__":
-    server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2 else 0), Handler)
+    server = Server(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2 else 0), Handler)
     print(f"http://127.0.0.1:{server.server_port}", flush=True)
     server.serve_forever()
