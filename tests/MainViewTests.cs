@@ -193,7 +193,7 @@ public class MainViewTests
     {
         TestSupport.WriteSettings();
         var cache = Path.Combine(AppContext.BaseDirectory, "cache", "tro-dg-bucket-background.png");
-        File.Delete(cache);
+        if (File.Exists(cache)) File.Delete(cache);
         const string url = "http://tro-lr-bucket.s3-website-us-east-1.amazonaws.com/dg/background.png";
         var tab = new GameTabViewModel("tro-dg-bucket", "unused", url);
         await tab.SetBackground();

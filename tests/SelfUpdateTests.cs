@@ -17,7 +17,7 @@ public class SelfUpdateTests
     public async Task A_newer_launcher_is_staged_shown_in_the_banner_and_handed_to_the_opener()
     {
         TestSupport.WriteSettings();
-        File.Delete(Staged);
+        if (File.Exists(Staged)) File.Delete(Staged);
         var vm = new MainViewModel();
         var window = new MainWindow { DataContext = vm };
         window.Show();
@@ -46,7 +46,7 @@ public class SelfUpdateTests
             var manifest = original.Replace("\"1.1.0\"", $"\"{version}\"");
             if (sha256 != null) manifest = System.Text.RegularExpressions.Regex.Replace(manifest, "\"Sha256\": \"\\w+\"", $"\"Sha256\": \"{sha256}\"");
             File.WriteAllText(Manifest, manifest);
-            File.Delete(Staged);
+            if (File.Exists(Staged)) File.Delete(Staged);
             var (ready, path, _) = await new SelfUpdateService().CheckAndDownloadAsync();
             Assert.Equal(ready, path != null);
             Assert.Equal(ready, File.Exists(Staged));
