@@ -56,6 +56,8 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(status)
         self.send_header("Content-Type", content_type)
         self.send_header("Content-Length", str(len(body)))
+        # The connection closes after each answer; without this header .NET reuses it for a next request.
+        self.send_header("Connection", "close")
         self.end_headers()
         self.wfile.write(body)
 
