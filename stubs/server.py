@@ -35,7 +35,7 @@ def list_bucket(folder):
 
 
 class Server(ThreadingHTTPServer):
-    # socketserver's listen queue of 5 drops connections when the launcher sends a dozen requests at once.
+    # socketserver's listen queue of 5 drops connections when many requests arrive at once.
     request_queue_size = 128
 
 
