@@ -97,9 +97,12 @@ public class MainViewTests
         await TestSupport.Until(() => view.IsLoaded);
         vm.DG.StatusMessage = "a status line";
         Logger.Log("a logger line");
+        // Background work logs too, e.g. a failed download.
+        await Task.Run(() => Logger.Log("a background line"));
 
         await TestSupport.Until(() => log.Children.OfType<TextBlock>().Any(t => t.Text!.EndsWith("[Despothes] a status line")));
         await TestSupport.Until(() => log.Children.OfType<TextBlock>().Any(t => t.Text!.EndsWith("[Launcher] a logger line")));
+        await TestSupport.Until(() => log.Children.OfType<TextBlock>().Any(t => t.Text!.EndsWith("[Launcher] a background line")));
     }
 
     [AvaloniaFact]

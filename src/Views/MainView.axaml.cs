@@ -90,6 +90,9 @@ namespace syrifen.Views
 
         private void AppendLog(string source, string message)
         {
+            // Avalonia controls can only be found, created or changed on the UI thread, so a
+            // message from background work is handed there first.
+            if (!Dispatcher.UIThread.CheckAccess()) { Dispatcher.UIThread.Post(() => AppendLog(source, message)); return; }
             var panel = this.FindControl<StackPanel>("LogPanel");
             var scroll = this.FindControl<ScrollViewer>("LogScroll");
             if (panel == null) return;
@@ -102,9 +105,8 @@ namespace syrifen.Views
                 Margin = new Thickness(0, 0, 0, 4)
             };
 
-            // The TextBlock is built on the calling thread but only added to the panel inside the
-            // UI-thread post, so StatusMessage changes raised from background work still reach the
-            // log; ScrollToEnd runs after the add so the new line is in view.
+            // The TextBlock is only added to the panel inside the UI-thread post; ScrollToEnd runs
+            // after the add so the new line is in view.
             Dispatcher.UIThread.Post(() =>
             {
                 panel.Children.Add(line);
