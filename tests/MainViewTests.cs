@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Templates;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -10,6 +11,7 @@ using Avalonia.VisualTree;
 using syrifen.Helpers;
 using syrifen.ViewModels;
 using syrifen.Views;
+using System.Reflection;
 
 namespace syrifen.Tests;
 
@@ -45,6 +47,15 @@ public class MainViewTests
         // Each tab has its bundled background at once; RC stays hidden until its flag is read.
         Assert.All(new[] { vm.MG, vm.DG, vm.DV, vm.RC }, tab => Assert.NotNull(tab.Background));
         await TestSupport.Until(() => view.FindControl<TabItem>("tabRc")!.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void The_plain_content_template_shows_the_control_s_content()
+    {
+        var template = (IControlTemplate)typeof(MainView).GetField("PlainContentTemplate", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var window = new Window { Content = new ContentControl { Template = template, Content = "plain content" } };
+        window.Show();
+        Assert.Contains("plain content", Texts(window));
     }
 
     [AvaloniaFact]

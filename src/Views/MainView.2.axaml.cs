@@ -44,11 +44,14 @@ namespace syrifen.Views
         });
 
         /// <summary>
-        /// Bare presenter with no border, background or template bindings.
+        /// Bare presenter with no border or background; only the content reaches it.
         /// </summary>
         private static readonly FuncControlTemplate PlainContentTemplate = new FuncControlTemplate((parent, scope) =>
         {
-            return new ContentPresenter();
+            var presenter = new ContentPresenter { Name = "PART_ContentPresenter" };
+            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
+            presenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty));
+            return presenter;
         });
 
         /// <summary>
