@@ -181,4 +181,28 @@ public class GameTests
         Assert.True(File.Exists(Path.Combine(moved, "Sciw.exe")));
         Assert.False(Directory.Exists(Path.Combine(games, "DV")));
     }
+
+    [AvaloniaFact]
+    public async Task A_download_folder_picked_on_another_volume_takes_the_installed_games_and_every_later_download()
+    {
+        var games = TestSupport.WriteSettings();
+        var vm = new MainViewModel();
+        await Play(vm.MG);
+        var root = Directory.CreateDirectory(Path.Combine("/dev/shm", "launcher-root-" + Path.GetRandomFileName())).FullName;
+        var window = new SettingsWindow { DataContext = vm };
+        window.Show();
+        TestSupport.PickFolder(window, root);
+
+        window.FindControl<Button>("btnBrowseDownloadDir")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await TestSupport.Until(() => window.FindControl<TextBox>("txtDownloadDir")!.Text == root);
+        Assert.Equal("Download directory updated and existing files moved.", window.FindControl<TextBlock>("txtStatus")!.Text);
+        Assert.True(File.Exists(Path.Combine(root, "MG", "Sciw.exe")));
+        Assert.False(Directory.Exists(Path.Combine(games, "MG")));
+        Assert.Equal(root, AppSettings.LoadSettings().DownloadDirectory);
+        // DG was never installed, so nothing moves, but its next download goes to the new folder.
+        await Play(vm.DG);
+        Assert.True(File.Exists(Path.Combine(root, "DG", "Sciw.exe")));
+        Assert.False(Directory.Exists(Path.Combine(games, "DG")));
+        Directory.Delete(root, true);
+    }
 }

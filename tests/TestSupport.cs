@@ -1,7 +1,10 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Platform.Storage;
 using syrifen.Models;
 using System.Diagnostics;
+using System.Reflection;
 using System.Text.Json;
 
 [assembly: AvaloniaTestApplication(typeof(syrifen.Tests.TestSupport))]
@@ -84,5 +87,33 @@ public static class TestSupport
             Assert.True(waited < 10_000, "condition not met in time");
             await Task.Delay(20);
         }
+    }
+
+    /// <summary>
+    /// Gives the window a folder picker whose user always picks the given folder; every other
+    /// call goes to the window's own storage provider.
+    /// </summary>
+    public static void PickFolder(TopLevel window, string path)
+    {
+        var picker = DispatchProxy.Create<IStorageProvider, FolderPicker>();
+        ((FolderPicker)(object)picker).Set(window.StorageProvider, path);
+        typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, picker);
+    }
+
+    public class FolderPicker : DispatchProxy
+    {
+        private IStorageProvider _inner = null!;
+        private string _path = "";
+
+        public void Set(IStorageProvider inner, string path) => (_inner, _path) = (inner, path);
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            "get_CanPickFolder" => true,
+            nameof(IStorageProvider.OpenFolderPickerAsync) => Pick(),
+            _ => method.Invoke(_inner, args),
+        };
+
+        private async Task<IReadOnlyList<IStorageFolder>> Pick() => [(await _inner.TryGetFolderFromPathAsync(new Uri(_path)))!];
     }
 }

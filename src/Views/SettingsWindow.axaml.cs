@@ -150,13 +150,17 @@ namespace syrifen.Views
 						var folderName = System.IO.Path.GetFileName(oldDir);
 						var newDir = System.IO.Path.Combine(newPath, folderName);
 
-						// Games whose folder does not exist are skipped and keep their old
-						// DownloadDirectory.
+						// Games whose folder does not exist have nothing to move and only take
+						// the new DownloadDirectory.
 						if (System.IO.Directory.Exists(oldDir))
 						{
 							try
 							{
-								System.IO.Directory.Move(oldDir, newDir);
+								try { System.IO.Directory.Move(oldDir, newDir); }
+								// Directory.Move cannot cross volumes; MoveDirectory copies the
+								// files there and deletes the old folder.
+								catch (System.IO.IOException) when (!System.IO.Directory.Exists(newDir))
+								{ Microsoft.VisualBasic.FileIO.FileSystem.MoveDirectory(oldDir, newDir); }
 								// Updated only after the move succeeds. Directory.Move throws if
 								// the target already exists.
 								game.DownloadDirectory = newDir;
@@ -169,6 +173,8 @@ namespace syrifen.Views
 								moveFailed = true;
 							}
 						}
+						else
+							game.DownloadDirectory = newDir;
 					}
 
 					// The new root is saved even when some moves failed.
