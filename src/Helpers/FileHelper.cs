@@ -10,7 +10,11 @@ public static class FileHelper
 {
     private static readonly HttpClient Client = new();
 
-    public static Bitmap LoadImageFromAsset(string avaresUri) => new(AssetLoader.Open(new Uri(avaresUri)));
+    public static Bitmap LoadImageFromAsset(string avaresUri)
+    {
+        using var stream = AssetLoader.Open(new Uri(avaresUri));
+        return new(stream);
+    }
 
     /// <summary>
     /// Returns the decoded image and its raw bytes, or (null, null) when the download or the

@@ -61,7 +61,7 @@ public class GameTabViewModel : ViewModelBase
     {
         string logDir = Path.Combine(_gameDir, "Res", "Logs");
         CrashLogs.Clear();
-        if (!Directory.Exists(logDir)) return;
+        if (!Directory.Exists(logDir)) { OnPropertyChanged(nameof(HasCrashLogs)); return; }
 
         // Files outside the crash/fatal naming get Prefix "unknown" and are dropped. The newest
         // are listed first.

@@ -84,9 +84,13 @@ public partial class MainView : UserControl
 
     /// <summary>
     /// Opens a new stream and decodes a fresh Bitmap on each call; nothing is cached, so each tab
-    /// and link button gets its own copy.
+    /// and link button gets its own copy. The stream is closed once decoded.
     /// </summary>
-    private static Bitmap LoadIcon(string fileName) => new(AssetLoader.Open(new Uri(IconBase + fileName)));
+    private static Bitmap LoadIcon(string fileName)
+    {
+        using var stream = AssetLoader.Open(new Uri(IconBase + fileName));
+        return new(stream);
+    }
 
     private void AddViewStyles()
     {
