@@ -84,9 +84,9 @@ public class MainViewModel : ViewModelBase
 
         // "<default>" or null selects the current directory. Each game installs into its own
         // subfolder of it.
-        var gameDir = (Settings.DownloadDirectory == "<default>"
+        var gameDir = Settings.DownloadDirectory == "<default>"
             ? Environment.CurrentDirectory
-            : Settings.DownloadDirectory ?? Environment.CurrentDirectory) ?? "";
+            : Settings.DownloadDirectory ?? Environment.CurrentDirectory;
 
         MG = new GameTabViewModel("tro-mg-bucket", Path.Combine(gameDir, "MG"),
             "http://tro-lr-bucket.s3-website-us-east-1.amazonaws.com/mg/background.png");
@@ -218,6 +218,6 @@ public class MainViewModel : ViewModelBase
     private static void LoadFallback(GameTabViewModel tab, string assetPath)
     {
         try { tab.Background = FileHelper.LoadImageFromAsset(assetPath); }
-        catch (Exception ex) { Logger.LogException($"LoadFallback", ex); }
+        catch (Exception ex) { Logger.LogException("LoadFallback", ex); }
     }
 }

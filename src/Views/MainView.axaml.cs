@@ -25,16 +25,16 @@ namespace syrifen.Views
         {
             InitializeComponent();
 
-            Loaded += MainForm_Loaded;
+            Loaded += MainView_Loaded;
             this.DataContextChanged += (_, __) =>
             {
                 _viewModel = DataContext as MainViewModel;
             };
 
-            AppVersion.GetCurrentVersion(); // Update version info on form load
+            AppVersion.GetCurrentVersion(); // Update version info on view load
         }
 
-        private async void MainForm_Loaded(object? sender, RoutedEventArgs e)
+        private async void MainView_Loaded(object? sender, RoutedEventArgs e)
         {
             // DataContextChanged may not have fired before Loaded, so the view model is read again
             // here; with no MainViewModel nothing is hooked and no feed is loaded.
